@@ -19,7 +19,7 @@ namespace RegisTrace_v2 {
                 LicenseManager.ExpiryDate);
 
             // An expiring licence still opens the full main window.
-            if (status == LicenseStatus.Active ||
+            if (status == LicenseStatus.Licensed ||
                 status == LicenseStatus.Expiring) {
                 Application.Run(new Form1());
             } else {

@@ -319,7 +319,7 @@ namespace RegisTrace_v2.Export
             {
                 ExcelRange tableRange = ws.Cells[tableStartRow, 1, row - 1, 5];
                 tableRange.Style.Border.BorderAround(
-                    ExcelBorderStyle.Medium, BorderColor, true);
+                    ExcelBorderStyle.Medium, BorderColor);
             }
 
             // This spacer lands on the first row after the table, or right after the header when

@@ -379,7 +379,7 @@ namespace RegisTrace_v2.Export
             if (number > 1)
             {
                 ws.Cells[tableStart, 1, row - 1, TOTAL_COLS].Style.Border.BorderAround(
-                    ExcelBorderStyle.Medium, BorderColor, true);
+                    ExcelBorderStyle.Medium, BorderColor);
             }
 
             // Пустая строка-разделитель
