@@ -91,7 +91,7 @@ namespace RegisTrace_v2.Data
         public string GetValueString()
         {
             if (HasError)
-                return "xxx";
+                return "XXX";
 
             if (IsCoil)
                 return Value == 1 ? "ON" : "OFF";
