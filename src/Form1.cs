@@ -329,10 +329,10 @@ namespace RegisTrace_v2
             }
         }
 
-        private string FunctionText() =>
+        internal string FunctionText() =>
             _results == null ? "" : $"FC{_results.FunctionCode:D2} {_results.GetFunctionName()}";
 
-        private string RangeText() =>
+        internal string RangeText() =>
             _results == null || _results.TotalCount == 0 ? ""
                 : $"{_results.AllRegisters.First().Address}–{_results.AllRegisters.Last().Address} ({_results.TotalCount})";
 
