@@ -131,10 +131,9 @@ namespace RegisTrace_v2
             numWriteTimeout = AddField(panel, "Таймаут записи:", NewNumber(0, 60000, defaults.WriteTimeout), ref y);
             numDelay = AddField(panel, "Задержка:", NewNumber(0, 60000, defaults.DelayBetweenRequests), ref y);
             btnConnect = AddButton(panel, "Подключить", 8, y, 276);
-            y += 46;
+            y += 54;
             btnConnect.Click += BtnConnect_Click;
 
-            y += 8;
             AddSection(panel, "Сканирование", ref y);
             cmbFunction = AddField(panel, "Функция:", NewList(new object[]
             {
