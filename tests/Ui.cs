@@ -36,6 +36,23 @@ namespace Tests
         }
     }
 
+    /// <summary>
+    /// As under Application.Run, awaits in the window's handlers come back to the window's thread.
+    /// (Mono's WindowsFormsSynchronizationContext posts to the first thread that made one, and xunit
+    /// runs tests on several threads.)
+    /// </summary>
+    class WindowContext : System.Threading.SynchronizationContext
+    {
+        private readonly Control _window;
+
+        public WindowContext(Control window)
+        {
+            _window = window;
+        }
+
+        public override void Post(System.Threading.SendOrPostCallback d, object state) => _window.BeginInvoke(d, state);
+    }
+
     static class Ui
     {
         /// <summary>Runs the message loop until the condition holds.</summary>
@@ -75,10 +92,9 @@ namespace Tests
         /// <summary>The main window, shown, with the TCP stand-in typed into its connection fields.</summary>
         public static Form1 OpenMainWindow()
         {
-            // As Application.Run does: awaits in the window's handlers come back to its thread.
-            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             var form = new Form1();
             form.Show();
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowContext(form));
             // The opening animation keeps one shared timer: it must end before another window opens.
             WaitUntil(() => form.Opacity == 1);
             form.txtIp.Text = Device.Ip;
