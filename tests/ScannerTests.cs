@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using RegisTrace_v2.Data;
 using RegisTrace_v2.Modbus;
@@ -46,6 +47,26 @@ namespace Tests
                 Assert.Equal("Slave: Function code: 3, exception code: 2", results.AllRegisters[2].ErrorMessage);
                 Assert.Equal("XXX", results.AllRegisters[3].GetValueString());
                 Assert.Equal("Успешно: 2/4 (50.0%), Ошибок: 2", results.GetStatisticsSummary());
+            }
+        }
+
+        [Fact]
+        public async Task ASilentDeviceGivesTimeoutEntries()
+        {
+            var silent = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            silent.Start();
+            try
+            {
+                int port = ((System.Net.IPEndPoint)silent.LocalEndpoint).Port;
+                using (var connection = Connect(new ConnectionSettings { TcpIpAddress = Device.Ip, TcpPort = port, ReadTimeout = 200 }))
+                {
+                    var results = await new ModbusScanner(connection).ScanAsync(0, 1);
+                    Assert.Equal("Timeout", results.AllRegisters.Single().ErrorMessage);
+                }
+            }
+            finally
+            {
+                silent.Stop();
             }
         }
 

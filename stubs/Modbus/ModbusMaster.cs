@@ -152,7 +152,7 @@ namespace Modbus.Device
                     return reply;
                 }
                 catch (IOException ex) when (ex.InnerException is SocketException se &&
-                                             se.SocketErrorCode == SocketError.TimedOut)
+                                             (se.SocketErrorCode == SocketError.TimedOut || se.SocketErrorCode == SocketError.WouldBlock))
                 {
                     throw new TimeoutException("The device did not answer in time", ex);
                 }
