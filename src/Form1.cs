@@ -255,7 +255,7 @@ namespace RegisTrace_v2
         #region Подключение и сканирование
 
         /// <summary>Настройки подключения из полей вкладки «Сканер».</summary>
-        internal ConnectionSettings BuildSettings()
+        private ConnectionSettings BuildSettings()
         {
             return new ConnectionSettings
             {

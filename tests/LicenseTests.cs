@@ -39,17 +39,17 @@ namespace Tests
 
             Assert.True(mainWindowOpened);
             string log = Directory.GetFiles(LicenseLogger.GetLogFolder()).Select(File.ReadAllText).Single();
-            Assert.Contains($"[ЗАПУСК]", log);
+            Assert.Contains("[ЗАПУСК]", log);
             Assert.Contains($"|  {LicenseManager.MachineId}  |  ДЕМО", log);
         }
 
         [Fact]
         public void ExpiredDemoDisablesTheDemoButton()
         {
-            string subKey = (string)typeof(LicenseManager)
+            string keyPath = @"SOFTWARE\Microsoft\DeviceSettings\" + (string)typeof(LicenseManager)
                 .GetMethod("GetRegistrySubKey", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
             var start = LicenseManager.InstallDate;
-            using (var key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\DeviceSettings\" + subKey))
+            using (var key = Registry.CurrentUser.CreateSubKey(keyPath))
                 key.SetValue("InstallTimestamp", DateTime.UtcNow.AddMinutes(-31).Ticks.ToString());
             try
             {
@@ -60,7 +60,7 @@ namespace Tests
             }
             finally
             {
-                using (var key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\DeviceSettings\" + subKey))
+                using (var key = Registry.CurrentUser.CreateSubKey(keyPath))
                     key.SetValue("InstallTimestamp", start.Ticks.ToString());
                 LicenseManager.ResetCache();
             }
