@@ -20,11 +20,16 @@ namespace RegisTrace_v2
 
         /// <summary>
         /// Shared static state means one animation at a time; calling again before the previous one
-        /// finishes overwrites the form and timer, leaving the old timer ticking on the new form.
+        /// finishes ends that one at its final size and position first.
         /// </summary>
         public static void Start(Form form)
         {
             if (form == null) return;
+            if (_timer != null)
+            {
+                _startTime = DateTime.MinValue;
+                OnTimerTick(_timer, EventArgs.Empty);
+            }
             _form = form;
             // Target size is read before shrinking, so the form must already have its final size
             // here.

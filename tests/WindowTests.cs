@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using RegisTrace_v2;
 using RegisTrace_v2.Monitor;
 using RegisTrace_v2.Settings;
+using RegisTrace_v2.UI;
 using Xunit;
 
 namespace Tests
@@ -77,6 +78,12 @@ namespace Tests
                 PressEnter(form.txtAddress);
                 Assert.Equal("ERR", form.lblHex.Text);
                 Assert.All(form.bitLabels, l => Assert.Equal(Color.FromArgb(100, 100, 100), l.BackColor));
+
+                // A decoder built without an address box decodes the first row all the same.
+                var labels = Enumerable.Range(0, 22).Select(i => new Label()).ToArray();
+                new DecoderManager(new DataGridView(), new ComboBox(), null, labels[0], labels[1], labels[2], labels[3], labels[4], labels[5], labels.Skip(6).ToArray())
+                    .LoadData(Ui.Field<RegisTrace_v2.Data.ScanResults>(form, "_results"));
+                Assert.Equal("0x3F80", labels[0].Text);
             }
         }
 
@@ -133,6 +140,17 @@ namespace Tests
                 form.btnMonClear.PerformClick();
                 Assert.Equal(0, form.dgvMonitor.Rows.Count);
                 Assert.Empty(form.lvFrames.Items);
+
+                // Reloading from a grid with no address rows while polling leaves the window responsive.
+                form.btnMonAdd.PerformClick();
+                form.btnMonStart.PerformClick();
+                Ui.WaitUntil(() => form.lvFrames.Items.Count > 2);
+                var monitor = Ui.Field<MonitorManager>(form, "_monitor");
+                monitor.LoadFromDecoder(new DataGridView { ColumnCount = 4 }, false);
+                System.Threading.Thread.Sleep(300);
+                Application.DoEvents();
+                form.btnMonStop.PerformClick();
+                Ui.WaitUntil(() => !monitor.IsMonitoring);
             }
         }
 
@@ -164,8 +182,15 @@ namespace Tests
             {
                 form.Show();
                 Assert.True(form.Width < 1200 && form.Opacity < 1);
-                Ui.WaitUntil(() => form.Opacity == 1, 3000);
-                Assert.Equal(new Size(1200, 760), form.Size);
+                // A second window opened mid-way ends the first one's animation at its full size.
+                using (var second = new Form1())
+                {
+                    second.Show();
+                    Assert.Equal(new Size(1200, 760), form.Size);
+                    Assert.Equal(1, form.Opacity);
+                    Ui.WaitUntil(() => second.Opacity == 1, 3000);
+                    Assert.Equal(new Size(1200, 760), second.Size);
+                }
 
                 Assert.Equal(TabDrawMode.OwnerDrawFixed, form.tabMain.DrawMode);
                 Assert.Equal(new[] { "Сканер", "Декодер", "Монитор" }, form.tabMain.TabPages.Cast<TabPage>().Select(p => p.Text));

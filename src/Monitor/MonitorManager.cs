@@ -533,6 +533,10 @@ namespace RegisTrace_v2.Monitor
         {
             while (!token.IsCancellationRequested)
             {
+                // A list emptied by a reload waits one interval per pass instead of spinning.
+                if (_registers.Count == 0)
+                    await Task.Delay(GetSelectedInterval(), token);
+
                 for (int i = 0; i < _registers.Count; i++)
                 {
                     // Cancellation is checked before each register, not only once per full pass,

@@ -396,7 +396,7 @@ namespace RegisTrace_v2.UI
             var reg = _registers[rowIndex];
 
             // Обновляем поле поиска (не трогаем если фокус на нём)
-            if (!_txtAddress.Focused)
+            if (_txtAddress != null && !_txtAddress.Focused)
                 _txtAddress.Text = reg.Address.ToString();
 
             // A failed read shows "ERR" and grey bits. The 32-bit values are not built from it
