@@ -25,9 +25,8 @@ namespace RegisTrace_v2.Export
                                    string function,
                                    string rangeText)
         {
-            // A grid holding only the new-row placeholder still has one row and passes this check.
-            // The exporter then writes an empty table and zero statistics.
-            if (dgv == null || dgv.Rows.Count == 0)
+            // A grid holding only the new-row placeholder counts as empty too.
+            if (dgv == null || dgv.Rows.Count == 0 || dgv.Rows.Count == 1 && dgv.Rows[0].IsNewRow)
             {
                 MessageBox.Show("Таблица пустая! Сначала выполните сканирование.",
                     "Экспорт", MessageBoxButtons.OK, MessageBoxIcon.Warning);

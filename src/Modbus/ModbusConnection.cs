@@ -58,9 +58,9 @@ namespace RegisTrace_v2.Modbus
             // helpers read them.
             _settings = settings ?? throw new ArgumentNullException(nameof(settings));
 
-            // Reconnecting tears down any open link first, so only one transport is held at a
-            // time.
-            if (IsConnected)
+            // Reconnecting tears down any link still held, whatever its mode or state, so only one
+            // transport is held at a time.
+            if (_master != null)
             {
                 Disconnect();
             }

@@ -190,20 +190,21 @@ namespace RegisTrace_v2.Modbus
                 catch (TimeoutException)
                 {
                     // Errors become result entries instead of exceptions, so one failing address
-                    // does not stop the scan. The bit flag is derived from a code ≤ 2.
-                    return new RegisterData(address, "Timeout", false, functionCode <= 2);
+                    // does not stop the scan. The input flag comes from codes 2 and 4, the bit flag from
+                    // a code ≤ 2.
+                    return new RegisterData(address, "Timeout", functionCode == 2 || functionCode == 4, functionCode <= 2);
                 }
                 catch (System.IO.IOException ioEx)
                 {
-                    return new RegisterData(address, $"IO ошибка: {ioEx.Message}", false, functionCode <= 2);
+                    return new RegisterData(address, $"IO ошибка: {ioEx.Message}", functionCode == 2 || functionCode == 4, functionCode <= 2);
                 }
                 catch (global::Modbus.SlaveException slaveEx)
                 {
-                    return new RegisterData(address, $"Slave: {slaveEx.Message}", false, functionCode <= 2);
+                    return new RegisterData(address, $"Slave: {slaveEx.Message}", functionCode == 2 || functionCode == 4, functionCode <= 2);
                 }
                 catch (Exception ex)
                 {
-                    return new RegisterData(address, $"Ошибка: {ex.Message}", false, functionCode <= 2);
+                    return new RegisterData(address, $"Ошибка: {ex.Message}", functionCode == 2 || functionCode == 4, functionCode <= 2);
                 }
             });
         }

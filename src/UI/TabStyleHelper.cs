@@ -60,12 +60,11 @@ namespace RegisTrace_v2.UI
             bool isVertical = tc.Alignment == TabAlignment.Left ||
                               tc.Alignment == TabAlignment.Right;
 
-            // The font and brush are disposed after each draw. StringFormat is IDisposable too but
-            // is not placed in a using block.
+            // The font, brush and StringFormat are disposed after each draw.
             using (Font boldFont = new Font(tc.Font.FontFamily, tc.Font.Size, FontStyle.Bold))
             using (Brush textBrush = new SolidBrush(textColor))
             {
-                StringFormat sf = new StringFormat
+                using StringFormat sf = new StringFormat
                 {
                     Alignment = StringAlignment.Center,
                     LineAlignment = StringAlignment.Center,
