@@ -156,11 +156,11 @@ namespace RegisTrace_v2.Modbus
             // The blocking NModbus calls run on the thread pool to keep the caller responsive.
             return await Task.Run(() =>
             {
+                bool isInput = (functionCode == 2 || functionCode == 4);
                 try
                 {
                     // Codes 1 and 2 read single bits, and codes 3 and 4 read 16-bit words.
                     bool isBit = (functionCode == 1 || functionCode == 2);
-                    bool isInput = (functionCode == 2 || functionCode == 4);
 
                     if (isBit)
                     {
@@ -190,21 +190,20 @@ namespace RegisTrace_v2.Modbus
                 catch (TimeoutException)
                 {
                     // Errors become result entries instead of exceptions, so one failing address
-                    // does not stop the scan. The input flag comes from codes 2 and 4, the bit flag from
-                    // a code ≤ 2.
-                    return new RegisterData(address, "Timeout", functionCode == 2 || functionCode == 4, functionCode <= 2);
+                    // does not stop the scan. The bit flag is derived from a code ≤ 2.
+                    return new RegisterData(address, "Timeout", isInput, functionCode <= 2);
                 }
                 catch (System.IO.IOException ioEx)
                 {
-                    return new RegisterData(address, $"IO ошибка: {ioEx.Message}", functionCode == 2 || functionCode == 4, functionCode <= 2);
+                    return new RegisterData(address, $"IO ошибка: {ioEx.Message}", isInput, functionCode <= 2);
                 }
                 catch (global::Modbus.SlaveException slaveEx)
                 {
-                    return new RegisterData(address, $"Slave: {slaveEx.Message}", functionCode == 2 || functionCode == 4, functionCode <= 2);
+                    return new RegisterData(address, $"Slave: {slaveEx.Message}", isInput, functionCode <= 2);
                 }
                 catch (Exception ex)
                 {
-                    return new RegisterData(address, $"Ошибка: {ex.Message}", functionCode == 2 || functionCode == 4, functionCode <= 2);
+                    return new RegisterData(address, $"Ошибка: {ex.Message}", isInput, functionCode <= 2);
                 }
             });
         }
