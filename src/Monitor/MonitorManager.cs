@@ -104,22 +104,22 @@ namespace RegisTrace_v2.Monitor
             _grid.Columns.Add("ColDelta", "Дельта");
 
             // Ширины
-            _grid.Columns[0].Width = 40;
-            _grid.Columns[1].Width = 75;
-            _grid.Columns[2].Width = 110;
-            _grid.Columns[3].Width = 75;
-            _grid.Columns[4].Width = 75;
-            _grid.Columns[5].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
+            _grid.Columns[COL_NUM].Width = 40;
+            _grid.Columns[COL_TIME].Width = 75;
+            _grid.Columns[COL_NAME].Width = 110;
+            _grid.Columns[COL_OLD].Width = 75;
+            _grid.Columns[COL_NEW].Width = 75;
+            _grid.Columns[COL_DELTA].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
 
             // Только чтение для системных колонок
-            _grid.Columns[0].ReadOnly = true;
-            _grid.Columns[1].ReadOnly = true;
+            _grid.Columns[COL_NUM].ReadOnly = true;
+            _grid.Columns[COL_TIME].ReadOnly = true;
             // Only the name column can be edited; OnCellEndEdit copies the edited text into the
             // register.
-            _grid.Columns[2].ReadOnly = false; // Имя — редактируемое
-            _grid.Columns[3].ReadOnly = true;
-            _grid.Columns[4].ReadOnly = true;
-            _grid.Columns[5].ReadOnly = true;
+            _grid.Columns[COL_NAME].ReadOnly = false; // Имя — редактируемое
+            _grid.Columns[COL_OLD].ReadOnly = true;
+            _grid.Columns[COL_NEW].ReadOnly = true;
+            _grid.Columns[COL_DELTA].ReadOnly = true;
 
             // Стили
             _grid.AllowUserToAddRows = false;
@@ -505,7 +505,7 @@ namespace RegisTrace_v2.Monitor
             // Перенумеровываем
             for (int i = 0; i < _grid.Rows.Count; i++)
             {
-                _grid.Rows[i].Cells[0].Value = (i + 1).ToString();
+                _grid.Rows[i].Cells[COL_NUM].Value = (i + 1).ToString();
             }
         }
 
@@ -557,10 +557,9 @@ namespace RegisTrace_v2.Monitor
                     // The interval is read again on every step, so changing the combo takes effect
                     // on the next register without a restart; the delay comes after each register,
                     // not after each pass.
-                    int intervalMs = GetSelectedInterval();
                     // Cancelling during the delay throws OperationCanceledException, which
                     // StartAsync treats as a normal stop.
-                    await Task.Delay(intervalMs, token);
+                    await Task.Delay(GetSelectedInterval(), token);
                 }
             }
         }
@@ -655,12 +654,10 @@ namespace RegisTrace_v2.Monitor
             row.Cells[COL_TIME].Value = reg.LastUpdateTime.ToString("HH:mm:ss");
 
             // Старое значение
-            string oldText = FormatRegValue(reg.OldValue, reg.IsCoil);
-            row.Cells[COL_OLD].Value = oldText;
+            row.Cells[COL_OLD].Value = FormatRegValue(reg.OldValue, reg.IsCoil);
 
             // Новое значение
-            string newText = FormatRegValue(reg.NewValue, reg.IsCoil);
-            row.Cells[COL_NEW].Value = newText;
+            row.Cells[COL_NEW].Value = FormatRegValue(reg.NewValue, reg.IsCoil);
 
             // Дельта
             string deltaText;
@@ -758,13 +755,11 @@ namespace RegisTrace_v2.Monitor
             string hexFrame;
             if (_settings.Mode == ModbusMode.TCP)
             {
-                byte[] frame = BuildTcpRequestFrame(slaveId, fc, addr, qty);
-                hexFrame = BytesToHex(frame);
+                hexFrame = BytesToHex(BuildTcpRequestFrame(slaveId, fc, addr, qty));
             }
             else
             {
-                byte[] frame = BuildRtuRequestFrame(slaveId, fc, addr, qty);
-                hexFrame = BytesToHex(frame);
+                hexFrame = BytesToHex(BuildRtuRequestFrame(slaveId, fc, addr, qty));
             }
 
             string fullText = $"{reqText}  [{hexFrame}]";
@@ -789,13 +784,11 @@ namespace RegisTrace_v2.Monitor
             string hexFrame;
             if (_settings.Mode == ModbusMode.TCP)
             {
-                byte[] frame = BuildTcpResponseFrame(slaveId, fc, value);
-                hexFrame = BytesToHex(frame);
+                hexFrame = BytesToHex(BuildTcpResponseFrame(slaveId, fc, value));
             }
             else
             {
-                byte[] frame = BuildRtuResponseFrame(slaveId, fc, value);
-                hexFrame = BytesToHex(frame);
+                hexFrame = BytesToHex(BuildRtuResponseFrame(slaveId, fc, value));
             }
 
             string fullText = $"{respText}  [{hexFrame}]";
