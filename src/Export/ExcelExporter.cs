@@ -37,26 +37,26 @@ namespace RegisTrace_v2.Export
             // names.
             string defaultName = "СканРегистров_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".xlsx";
 
-            using (SaveFileDialog ofd = new SaveFileDialog())
+            using (SaveFileDialog dlg = new SaveFileDialog())
             {
-                ofd.Filter = "Excel файлы (*.xlsx)|*.xlsx";
-                ofd.FileName = defaultName;
-                ofd.Title = "Сохранить отчёт сканирования";
+                dlg.Filter = "Excel файлы (*.xlsx)|*.xlsx";
+                dlg.FileName = defaultName;
+                dlg.Title = "Сохранить отчёт сканирования";
 
                 // Cancelling returns before any workbook is built, so nothing is written to disk.
-                if (ofd.ShowDialog() != DialogResult.OK)
+                if (dlg.ShowDialog() != DialogResult.OK)
                     return;
 
                 // One catch covers both saving and opening. If the save succeeds but opening
                 // fails, the user still sees the error message although the file exists.
                 try
                 {
-                    BuildAndSave(dgv, ofd.FileName, mode, address, slaveId, function, rangeText);
+                    BuildAndSave(dgv, dlg.FileName, mode, address, slaveId, function, rangeText);
                     // UseShellExecute opens the file in whatever application is registered for
                     // .xlsx, not by running it directly.
                     Process.Start(new ProcessStartInfo
                     {
-                        FileName = ofd.FileName,
+                        FileName = dlg.FileName,
                         UseShellExecute = true
                     });
                 }
@@ -287,11 +287,10 @@ namespace RegisTrace_v2.Export
                 WriteDataCell(ws, row, 3, cValue, valueColor, rowBack);
 
                 string hexVal = "—";
-                ushort hexVal2 = 0;
                 // Only whole numbers from 0 to 65535 get a hex form. For example, "255" becomes
                 // 0x00FF. Negative, larger, fractional or "XXX" values keep the dash.
-                if (ushort.TryParse(cValue, out hexVal2))
-                    hexVal = "0x" + hexVal2.ToString("X4");
+                if (ushort.TryParse(cValue, out ushort word))
+                    hexVal = "0x" + word.ToString("X4");
                 WriteDataCell(ws, row, 4, hexVal, Color.FromArgb(180, 180, 220), rowBack);
 
                 string statusText = isXXX ? "✗ ERROR" : "✓ OK";
