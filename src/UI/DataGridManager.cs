@@ -115,14 +115,10 @@ namespace RegisTrace_v2.UI
 
             _rowCounter++;
 
-            string col0 = _rowCounter.ToString();
-            string col1 = registerData.Address.ToString();
-            string col2 = registerData.GetValueString();
-            string col3 = registerData.GetStatusString();
-
             // The value passed to Add is the returned index, which ApplyRowColors needs. Appending
             // a row keeps it equal to Count - 1.
-            int rowIndex = _grid.Rows.Add(col0, col1, col2, col3);
+            int rowIndex = _grid.Rows.Add(_rowCounter.ToString(), registerData.Address.ToString(),
+                registerData.GetValueString(), registerData.GetStatusString());
 
             ApplyRowColors(rowIndex, registerData.HasError);
             AutoScrollToBottom();
@@ -288,8 +284,7 @@ namespace RegisTrace_v2.UI
             string valueText = row.Cells[2].Value?.ToString();
             string statusText = row.Cells[3].Value?.ToString();
 
-            ushort address;
-            if (!ushort.TryParse(regText, out address)) return null;
+            if (!ushort.TryParse(regText, out ushort address)) return null;
 
             // "ON"/"OFF" coil text does not parse as a number. Such rows come back as errors even
             // when their status is OK.

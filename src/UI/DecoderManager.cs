@@ -9,7 +9,7 @@ using RegisTrace_v2.Utils;
 namespace RegisTrace_v2.UI
 {
     /// <summary>
-    /// Декодер регистров — декодер регистров.
+    /// Декодер регистров.
     /// Левая панель: таблица №, регистр, значение с цветами.
     /// Правая панель: декодер + 16 бит (бит0 справа, бит15 слева).
     /// Независимая страница.
@@ -145,13 +145,9 @@ namespace RegisTrace_v2.UI
                 _registers.Add(reg);
                 counter++;
 
-                string s0 = counter.ToString();
-                string s1 = reg.Address.ToString();
-                string s2 = reg.GetValueString();
-                string s3 = reg.GetStatusString();
-
-                int ri = _grid.Rows.Add(s0, s1, s2, s3);
-                ApplyRowColors(ri, reg.HasError);
+                int rowIndex = _grid.Rows.Add(counter.ToString(), reg.Address.ToString(),
+                    reg.GetValueString(), reg.GetStatusString());
+                ApplyRowColors(rowIndex, reg.HasError);
             }
 
             // Восстановить прежний выбор, если он ещё в пределах таблицы
@@ -309,9 +305,7 @@ namespace RegisTrace_v2.UI
             // 65535. The current selection is then left untouched.
             if (_registers.Count == 0) return;
 
-            ushort address;
-
-            if (!ushort.TryParse(text, out address)) return;
+            if (!ushort.TryParse(text, out ushort address)) return;
 
             // Поиск в _registers напрямую
             for (int i = 0; i < _registers.Count; i++)
@@ -430,13 +424,9 @@ namespace RegisTrace_v2.UI
                 _registers[nextIndex].Value.HasValue)
             {
                 ushort v2 = _registers[nextIndex].Value.Value;
-                uint u32 = ModbusCodec.ToUInt32(v1, v2, endianMode);
-                int i32 = ModbusCodec.ToInt32(v1, v2, endianMode);
-                float flt = ModbusCodec.ToFloat32(v1, v2, endianMode);
-
-                _lblU32.Text = u32.ToString();
-                _lblI32.Text = i32.ToString();
-                _lblF32.Text = ModbusCodec.FormatFloat(flt);
+                _lblU32.Text = ModbusCodec.ToUInt32(v1, v2, endianMode).ToString();
+                _lblI32.Text = ModbusCodec.ToInt32(v1, v2, endianMode).ToString();
+                _lblF32.Text = ModbusCodec.FormatFloat(ModbusCodec.ToFloat32(v1, v2, endianMode));
             }
             else
             {
