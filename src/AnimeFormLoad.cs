@@ -60,8 +60,7 @@ namespace RegisTrace_v2
         private static void OnTimerTick(object sender, EventArgs e)
         {
             double elapsedMs = (DateTime.Now - _startTime).TotalMilliseconds;
-            double duration = DURATION_MS;
-            double progress = Math.Min(elapsedMs / duration, 1.0);
+            double progress = Math.Min(elapsedMs / DURATION_MS, 1.0);
             // ease-out: 시작은 가파르고 끝은 완만.
             double ease = 1 - Math.Pow(1 - progress, 3);
 

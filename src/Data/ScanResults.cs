@@ -1,4 +1,3 @@
-using RegisTrace_v2.Data;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using RegisTrace_v2.Data;
-using RegisTrace_v2.Modbus;
 
 namespace RegisTrace_v2.Modbus
 {

@@ -103,10 +103,7 @@ namespace RegisTrace_v2.UI
                 }
                 else
                 {
-                    g.DrawString(
-                        text, boldFont, textBrush,
-                        (RectangleF)bounds,
-                        sf);
+                    g.DrawString(text, boldFont, textBrush, bounds, sf);
                 }
             }
 

@@ -85,9 +85,8 @@ namespace RegisTrace_v2.Utils
         /// </summary>
         public static int ToInt32(ushort w1, ushort w2, string endian)
         {
-            uint uintVal = ToUInt32(w1, w2, endian);
             // The unchecked cast reinterprets the bits: 0xFFFFFFFF → -1.
-            return (int)uintVal;
+            return (int)ToUInt32(w1, w2, endian);
         }
 
         /// <summary>
